@@ -1,0 +1,6 @@
+namespace Brimerel.ICSCommon.Model
+{
+    public class FileExtension
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brimerel.ICSCommon.Model.Activity
+{
+}
+
+namespace Brimerel.ICSCommon.Model.Evidence
+{
+}

@@ -1,0 +1,14 @@
+namespace Brimerel.ICSCommon.Model.ServiceRequest
+{
+    public class ServiceRequest
+    {
+    }
+
+    public class InventoryTableModel
+    {
+    }
+
+    public class InventoryTargetResponse
+    {
+    }
+}

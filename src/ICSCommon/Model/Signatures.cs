@@ -1,0 +1,14 @@
+namespace Brimerel.ICSCommon.Model.Signatures
+{
+    public class SignaturePacketWrapper
+    {
+    }
+
+    public class ServiceBundleUploadStatus
+    {
+    }
+
+    public class AgentUserDeviceDetails
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brimerel.ICSCommon.Model.SymptomCode
+{
+    public class SymptomCode
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brimerel.ICSCommon.Model.Tng
+{
+    public class CommonApplicationMessage
+    {
+    }
+
+    public class CommonResponse
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brimerel.ICSCommon.Model.UserDetails
+{
+    public class UserDetailsSM
+    {
+    }
+
+    public class SimpleUserDetails
+    {
+    }
+}
