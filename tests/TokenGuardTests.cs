@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using Brimerel.AgentApiClient;
 using Brimerel.ICSCommon.Model.Security;
 using Brimerel.ICSCommon.Model.Tng;
@@ -15,16 +13,7 @@ namespace Brimerel.AgentApiClient.Tests
     /// </summary>
     public class TokenGuardTests
     {
-        private static readonly string ClosedUri = "http://127.0.0.1:" + ClosedPort();
-
-        private static int ClosedPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static readonly string ClosedUri = "http://127.0.0.1:" + GatewayFixture.FreePort();
 
         public static IEnumerable<object[]> RejectedTokens()
         {
