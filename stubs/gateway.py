@@ -6,16 +6,61 @@ answers what the client's result type reads: an array, true, or an object. A rou
 clients send with the token answers 401 unless the adaptgwauthtoken header holds a token of the
 form FormatForHeader makes. It prints one line per request; GET /_stub/last gives the last one.
 
-Usage: gateway.py PORT
+It also starts moto's S3 server, and its data manager upload routes do the real work there:
+initiate creates the bucket and a multipart upload, complete completes it with the posted ETags.
+
+Usage: gateway.py PORT S3PORT
 """
 import json
 import logging
 import sys
 import uuid
 
+import boto3
+from botocore.exceptions import ClientError
 from flask import Flask, Response, jsonify, request
+from moto.server import ThreadedMotoServer
 
 OBJECT, ARRAY, TRUE = {}, [], True
+BUCKET = 'datamanager'
+aws = {}  # the boto3 clients on moto's server, made at start
+upload_keys = {}  # uploadId -> key
+
+
+def initiate(key):
+    try:
+        aws['s3'].head_bucket(Bucket=BUCKET)
+    except ClientError:
+        aws['s3'].create_bucket(Bucket=BUCKET)
+    upload_id = aws['s3'].create_multipart_upload(Bucket=BUCKET, Key=key)['UploadId']
+    upload_keys[upload_id] = key
+    credentials = aws['sts'].get_session_token()['Credentials']
+    return {'uploadId': upload_id, 'key': key, 'bucketName': BUCKET,
+            'credentials': {'accessKeyId': credentials['AccessKeyId'],
+                            'secretAccessKey': credentials['SecretAccessKey'],
+                            'sessionToken': credentials['SessionToken']}}
+
+
+def initiate_evidence():
+    body = request.get_json()
+    return initiate('%s/%s' % (body['parentAssetId'], body['filename']))
+
+
+def initiate_service_folder():
+    return initiate('servicefolder/' + request.get_json()['filename'])
+
+
+def complete():
+    upload_id = request.args['uploadId']
+    parts = sorted(({'PartNumber': int(number), 'ETag': etag} for number, etag in request.get_json()['etags'].items()),
+                   key=lambda part: part['PartNumber'])
+    try:
+        aws['s3'].complete_multipart_upload(Bucket=BUCKET, Key=upload_keys[upload_id], UploadId=upload_id,
+                                            MultipartUpload={'Parts': parts})
+    except ClientError as error:
+        return {'message': str(error)}, error.response['ResponseMetadata']['HTTPStatusCode']
+    return {'key': upload_keys[upload_id]}
+
 
 # (method, path, the client sends the token, answer); paths under /gw/inst/ unless they start with /
 ROUTES = [
@@ -61,9 +106,9 @@ ROUTES = [
     ('POST', 'datamanagergw/getdownloadurl', True, OBJECT),
     ('POST', 'datamanagergw/createfolder', True, OBJECT),
     ('POST', 'datamanagergw/updatefilemetadata', True, OBJECT),
-    ('POST', 'datamanagergw/initiatemultipartupload', True, OBJECT),
-    ('POST', 'datamanagergw/initiateuploadtoservicefolder', True, OBJECT),
-    ('POST', 'datamanagergw/CompleteMultipartUpload', True, OBJECT),
+    ('POST', 'datamanagergw/initiatemultipartupload', True, initiate_evidence),
+    ('POST', 'datamanagergw/initiateuploadtoservicefolder', True, initiate_service_folder),
+    ('POST', 'datamanagergw/CompleteMultipartUpload', True, complete),
     ('GET', 'device/security/users', True, OBJECT),
     ('GET', 'device/security/linkedusers', True, OBJECT),
     # GwClient.Forward and TngGwClient.Send
@@ -121,7 +166,7 @@ def route(answer, needs_token):
     def view(**_):
         if needs_token and not token_ok():
             return jsonify({'message': 'no valid adaptgwauthtoken'}), 401
-        return jsonify(answer)
+        return answer() if callable(answer) else jsonify(answer)
     return view
 
 
@@ -131,4 +176,8 @@ for index, (method, path, needs_token, answer) in enumerate(ROUTES):
 
 if __name__ == '__main__':
     logging.getLogger('werkzeug').setLevel(logging.ERROR)
+    ThreadedMotoServer(ip_address='127.0.0.1', port=int(sys.argv[2])).start()
+    for service in ('s3', 'sts'):
+        aws[service] = boto3.client(service, endpoint_url='http://127.0.0.1:' + sys.argv[2], region_name='us-east-1',
+                                    aws_access_key_id='gateway', aws_secret_access_key='gateway')
     app.run(host='127.0.0.1', port=int(sys.argv[1]), threaded=True)

@@ -9,8 +9,9 @@ using Xunit;
 namespace Brimerel.AgentApiClient.Tests
 {
     /// <summary>
-    /// Starts the gateway stand-in from stubs/ on a free port for the tests of the "gateway"
-    /// collection, and stops it afterwards.
+    /// Starts the gateway stand-in from stubs/, with moto's S3 server beside it, on free ports for
+    /// the tests of the "gateway" collection, and stops it afterwards. The AWS SDK finds S3 through
+    /// AWS_ENDPOINT_URL_S3.
     /// </summary>
     public class GatewayFixture : IDisposable
     {
@@ -19,11 +20,14 @@ namespace Brimerel.AgentApiClient.Tests
         public GatewayFixture()
         {
             var port = FreePort();
+            var s3Port = FreePort();
             BaseUri = "http://127.0.0.1:" + port;
+            S3Uri = "http://127.0.0.1:" + s3Port;
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3Uri);
             var stubs = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(stubs, "stubs")))
                 stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
-            _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(stubs, "stubs", "gateway.py")}\" {port}") { UseShellExecute = false });
+            _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(stubs, "stubs", "gateway.py")}\" {port} {s3Port}") { UseShellExecute = false });
             for (var attempt = 0; ; attempt++)
             {
                 try
@@ -39,6 +43,8 @@ namespace Brimerel.AgentApiClient.Tests
         }
 
         public string BaseUri { get; }
+
+        public string S3Uri { get; }
 
         /// <summary>
         /// The stand-in's line for the last request: method, path with query, token=yes|no, body=n.
