@@ -135,6 +135,10 @@ namespace Brimerel.AgentApiClient.ObjectStore
             }
             catch (Exception exception)
             {
+                // The stages above overwrite the Cancelled status that a manual cancel sets early
+                // in the upload; the caller's token still tells.
+                if (cancellationToken.IsCancellationRequested)
+                    uploadToS3Status = UploadToS3Status.Cancelled;
                 // On any exception, the started parts are waited for and the multipart upload is
                 // aborted before null is returned.
                 this.Cleanup(pendingUploadPartTasks, uploadResult.uploadId, uploadResult.key, uploadResult.bucketName);
