@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Brimerel.AgentApiClient;
 using Brimerel.ICSCommon.Model.Security;
 using Brimerel.ICSCommon.Model.Tng;
 using Xunit;
