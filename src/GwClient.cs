@@ -52,9 +52,7 @@ namespace Brimerel.AgentApiClient
 
         public BaseResult<UserDetailsSM> GetUserDetailsByName(string userName)
         {
-            // userName is appended without URL encoding. Characters such as '&' or '#' would
-            // change the query.
-            return SendGetRequestH<UserDetailsSM>("userdetail/userdetailsbyname?userName=" + userName);
+            return SendGetRequestH<UserDetailsSM>("userdetail/userdetailsbyname?userName=" + HttpUtility.UrlEncode(userName));
         }
 
         public BaseResult<UserRegistrationResultSM> ValidateUserCredential(UserRegistrationRequestSM userRegistrationRequest)
@@ -65,8 +63,8 @@ namespace Brimerel.AgentApiClient
 
         public BaseResult<UserDetailsSM> GetUserDetailsByEmailId(string emailId)
         {
-            // No token is sent and emailId is not URL encoded.
-            return SendGetRequest<UserDetailsSM>("usercredential/getuserdetailsbyemailId?emailId=" + emailId);
+            // No token is sent.
+            return SendGetRequest<UserDetailsSM>("usercredential/getuserdetailsbyemailId?emailId=" + HttpUtility.UrlEncode(emailId));
         }
 
         #endregion Public methods
@@ -261,7 +259,7 @@ namespace Brimerel.AgentApiClient
 
         public BaseResult<FolderAssetTreeSM> GetFolderTree(string userName)
         {
-            return SendGetRequestH<FolderAssetTreeSM>("datamanagergw/getfoldertree?userName=" + userName);
+            return SendGetRequestH<FolderAssetTreeSM>("datamanagergw/getfoldertree?userName=" + HttpUtility.UrlEncode(userName));
         }
 
         public BaseResult<FolderAssetTreeSM> ListRootFolders()
@@ -278,7 +276,7 @@ namespace Brimerel.AgentApiClient
         {
             // The path has a slash before the query string ("ListAssetsInFolder/?"). The server
             // route must accept that form.
-            return SendGetRequestH<FileFolderAssetTreeSM>("datamanagergw/ListAssetsInFolder/?folderId=" + folderId + "&userName=" + userName);
+            return SendGetRequestH<FileFolderAssetTreeSM>("datamanagergw/ListAssetsInFolder/?folderId=" + folderId + "&userName=" + HttpUtility.UrlEncode(userName));
         }
 
         public BaseResult<AssetDetailInfoSM> GetAssetDetail(string assetId)

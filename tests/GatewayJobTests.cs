@@ -98,8 +98,9 @@ namespace Brimerel.AgentApiClient.Tests
         public void Job3_CredentialsAndUserDetails()
         {
             Sent(_gw.ValidateUserCredential(new UserRegistrationRequestSM()), "POST /gw/inst/usercredential/ValidateUserCredential token=no");
-            Sent(_gw.GetUserDetailsByEmailId("a@b.c"), "GET /gw/inst/usercredential/getuserdetailsbyemailId?emailId=a@b.c token=no");
             SentH(_gw.GetUserDetailsByName("tech"), "GET", "userdetail/userdetailsbyname?userName=tech");
+            // A plus in the address reaches the server escaped, not as a space.
+            Sent(_gw.GetUserDetailsByEmailId("a+b@c.d"), "GET /gw/inst/usercredential/getuserdetailsbyemailId?emailId=a%2bb%40c.d token=no");
             SentH(_gw.GetMyDetails(), "GET", "infogw/mydetails");
         }
 

@@ -86,6 +86,8 @@ namespace Brimerel.AgentApiClient.Tests
             Assert.StartsWith("POST /gw/inst/datamanagergw/CompleteMultipartUpload?uploadId=", _gateway.LastRequest());
             Assert.Equal(File.ReadAllBytes(file.FullName), ReadS3("asset-1/" + file.Name));
             Assert.True(SpinWait.SpinUntil(() => { lock (_progress) return _progress.Contains("job9 100"); }, 5000));
+            // An abort after the upload has ended has nothing to cancel.
+            _uploader.AbortMultipartUpload();
         }
 
         [Fact]
@@ -97,6 +99,12 @@ namespace Brimerel.AgentApiClient.Tests
 
             Assert.Equal(UploadResultType.Success, result.ResultType);
             Assert.Equal(File.ReadAllBytes(file.FullName), ReadS3("servicefolder/" + file.Name));
+        }
+
+        [Fact]
+        public void Job9_PartSizesUseBinaryUnits()
+        {
+            Assert.Equal(1024L * 1024 * 1024 * 1024, ByteConversion.ToByte(1, ByteConversion.ByteType.Tera));
         }
 
         [Fact]

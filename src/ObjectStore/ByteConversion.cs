@@ -20,9 +20,7 @@ namespace Brimerel.AgentApiClient.ObjectStore
                 case ByteType.Giga:
                     return bytes * 1024 * 1024 * 1024;
                 case ByteType.Tera:
-                    // Tera is computed as 128 GiB per unit, not 1024 GiB. For example, 3 Tera =
-                    // 384 GiB.
-                    return bytes * 128 * 1024 * 1024 * 1024;
+                    return bytes * 1024 * 1024 * 1024 * 1024;
                 default:
                     return bytes * 1024 * 1024;
             }

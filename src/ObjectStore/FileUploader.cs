@@ -76,7 +76,7 @@ namespace Brimerel.AgentApiClient.ObjectStore
                 _s3Client.uploadToS3Status = UploadToS3Status.Unknown;
                 // Blocks on the async upload. A null result means the upload failed or was
                 // cancelled.
-                var uploadComponentsResult = _s3Client.UploadObjectMultipartParallel(fileInfo, uploadResult, _uploadingTokenSource.Token, uploadData).Result;
+                var uploadComponentsResult = _s3Client.UploadObjectMultipartParallel(fileInfo, uploadResult, _uploadingTokenSource.Token, uploadData).GetAwaiter().GetResult();
                 if (AnyFailuers(uploadComponentsResult))
                 {
                     // AbortMultipartUpload sets Cancelled, and this is what separates a manual
@@ -131,9 +131,10 @@ namespace Brimerel.AgentApiClient.ObjectStore
             }
             finally
             {
-                // The disposed source stays in the field. AbortMultipartUpload can still reach it,
-                // and Cancel on a disposed source throws ObjectDisposedException.
+                // The disposed source leaves the field, so a later AbortMultipartUpload has nothing
+                // to cancel.
                 _uploadingTokenSource.Dispose();
+                _uploadingTokenSource = null;
             }
 
             return fileUploadResult;

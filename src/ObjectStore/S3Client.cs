@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Amazon.Runtime;
@@ -352,6 +353,8 @@ namespace Brimerel.AgentApiClient.ObjectStore
             return responses;
         }
 
+        // Parts in parallel raise progress at once; they update the shared fields one at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void UploadPartProgressEventCallback(UploadPartRequest request, StreamTransferProgressArgs e, string uploadData)
         {
             int requestPartNumber = request.PartNumber;
