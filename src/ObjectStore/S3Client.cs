@@ -200,29 +200,29 @@ namespace Brimerel.AgentApiClient.ObjectStore
         // Subject to limit of 10,000 parts in a multipart upload
         private TransferRate CalculatePartSize(long fileSize)
         {
-            var under200L = ByteConversion.ToByte(95, ByteConversion.ByteType.Mega);
-            var under10G = ByteConversion.ToByte(5, ByteConversion.ByteType.Mega);
-            var under35G = ByteConversion.ToByte(9, ByteConversion.ByteType.Giga);
+            var under95M = ByteConversion.ToByte(95, ByteConversion.ByteType.Mega);
+            var under5M = ByteConversion.ToByte(5, ByteConversion.ByteType.Mega);
+            var under9G = ByteConversion.ToByte(9, ByteConversion.ByteType.Giga);
             var under100M = ByteConversion.ToByte(100, ByteConversion.ByteType.Mega);
-            var under300G = ByteConversion.ToByte(40, ByteConversion.ByteType.Giga);
+            var under40G = ByteConversion.ToByte(40, ByteConversion.ByteType.Giga);
             var under500M = ByteConversion.ToByte(500, ByteConversion.ByteType.Mega);
-            var under1T = ByteConversion.ToByte(100, ByteConversion.ByteType.Giga);
+            var under100G = ByteConversion.ToByte(100, ByteConversion.ByteType.Giga);
             var under1G = ByteConversion.ToByte(1, ByteConversion.ByteType.Giga);
-            var under4T = ByteConversion.ToByte(3, ByteConversion.ByteType.Tera);
+            var under3T = ByteConversion.ToByte(3, ByteConversion.ByteType.Tera);
             var under4G = ByteConversion.ToByte(4, ByteConversion.ByteType.Giga);
             var under5T = ByteConversion.ToByte(5, ByteConversion.ByteType.Tera);
             var under5G = ByteConversion.ToByte(5, ByteConversion.ByteType.Giga);
             List<KeyValuePair<long, TransferRate>> transferRateRangeList = new List<KeyValuePair<long, TransferRate>>();
             // Files under 95 MiB use 5 MiB parts, so a 90 MiB file becomes 18 parts.
-            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under200L, new TransferRate { PartSize = under10G, UpdateRate = 10 }));
-            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under100M, new TransferRate { PartSize = under10G, UpdateRate = 10 }));
-            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under35G, new TransferRate { PartSize = under100M, UpdateRate = 2 }));
-            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under300G, new TransferRate { PartSize = under500M, UpdateRate = 1 }));
-            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under1T, new TransferRate { PartSize = under1G, UpdateRate = 1 }));
-            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under4T, new TransferRate { PartSize = under4G, UpdateRate = 1 }));
+            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under95M, new TransferRate { PartSize = under5M, UpdateRate = 10 }));
+            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under100M, new TransferRate { PartSize = under5M, UpdateRate = 10 }));
+            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under9G, new TransferRate { PartSize = under100M, UpdateRate = 2 }));
+            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under40G, new TransferRate { PartSize = under500M, UpdateRate = 1 }));
+            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under100G, new TransferRate { PartSize = under1G, UpdateRate = 1 }));
+            transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under3T, new TransferRate { PartSize = under4G, UpdateRate = 1 }));
             transferRateRangeList.Add(new KeyValuePair<long, TransferRate>(under5T, new TransferRate { PartSize = under5G, UpdateRate = 1 }));
 
-            var defaultRate = new TransferRate { PartSize = under10G, UpdateRate = 10 };
+            var defaultRate = new TransferRate { PartSize = under5M, UpdateRate = 10 };
             var transferRateRange = defaultRate;
 
             foreach (var transferRate in transferRateRangeList)
