@@ -77,7 +77,7 @@ namespace Brimerel.AgentApiClient.ObjectStore
                 // Blocks on the async upload. A null result means the upload failed or was
                 // cancelled.
                 var uploadComponentsResult = _s3Client.UploadObjectMultipartParallel(fileInfo, uploadResult, _uploadingTokenSource.Token, uploadData).GetAwaiter().GetResult();
-                if (AnyFailuers(uploadComponentsResult))
+                if (AnyFailures(uploadComponentsResult))
                 {
                     // AbortMultipartUpload sets Cancelled, and this is what separates a manual
                     // cancel from an S3 error.
@@ -143,7 +143,7 @@ namespace Brimerel.AgentApiClient.ObjectStore
         /// <summary>
         /// Treats a null list, a null response or any status other than 200 OK as a failure.
         /// </summary>
-        private bool AnyFailuers(System.Collections.Generic.List<Amazon.S3.Model.UploadPartResponse> uploadPartResponses)
+        private bool AnyFailures(System.Collections.Generic.List<Amazon.S3.Model.UploadPartResponse> uploadPartResponses)
         {
             if (uploadPartResponses == null)
             {

@@ -308,7 +308,7 @@ namespace Brimerel.AgentApiClient.ObjectStore
                 }
 
                 _simpleAgentLogger.Info($"UploadPartAsync- {asyncThrottler.CurrentCount}, - {exp.StackTrace}");
-                // A failed part gives null instead of throwing, and AnyFailuers later treats that
+                // A failed part gives null instead of throwing, and AnyFailures later treats that
                 // null as a failure.
                 return null;
             }
