@@ -37,9 +37,8 @@ namespace Brimerel.AgentApiClient
 
         public BaseResult<NullResult> MigrateCollIconToDeviceConnect(MigrateCollectionIconToDc data)
         {
-            // The route is "deviceconnect/infogw/MigrateMongoCollectionsDc". The cast to object
-            // makes the request model the posted body.
-            return SendPostRequestH<NullResult>((object)data, "deviceconnect/" + "infogw/MigrateMongoCollectionsDc");
+            // The route is "deviceconnect/infogw/MigrateMongoCollectionsDc".
+            return SendPostRequestH<NullResult>(data, "deviceconnect/" + "infogw/MigrateMongoCollectionsDc");
         }
 
         // Remote Link User
@@ -55,31 +54,31 @@ namespace Brimerel.AgentApiClient
         /// </summary>
         public override BaseResult<UserRegistrationResultSM> LinkUser(UserRegistrationRequestSM data)
         {
-            return SendPostRequestH<UserRegistrationResultSM>((object)data, "deviceconnect/" + "infogw/LinkUser");
+            return SendPostRequestH<UserRegistrationResultSM>(data, "deviceconnect/" + "infogw/LinkUser");
         }
 
         public override BaseResult<UserRegistrationResultSM> LoginUser(UserRegistrationRequestSM data)
         {
-            return SendPostRequestH<UserRegistrationResultSM>((object)data, "deviceconnect/" + "infogw/LoginUser");
+            return SendPostRequestH<UserRegistrationResultSM>(data, "deviceconnect/" + "infogw/LoginUser");
         }
 
         public override BaseResult<UpdateInstNameWithDeviceIdSM> RenameDevice(UpdateInstNameWithDeviceIdSM instInfo)
         {
-            return SendPostRequestH<UpdateInstNameWithDeviceIdSM>((object)instInfo, "deviceconnect/" + "infogw/RenameDevice");
+            return SendPostRequestH<UpdateInstNameWithDeviceIdSM>(instInfo, "deviceconnect/" + "infogw/RenameDevice");
         }
 
         public BaseResult<AgentModifyUserRoleResponse> AgentModifyUserRole(AgentModifyUserRoleRequest instInfo)
         {
-            return SendPostRequestH<AgentModifyUserRoleResponse>((object)instInfo, "deviceconnect/" + "infogw/ModifyUserRole");
+            return SendPostRequestH<AgentModifyUserRoleResponse>(instInfo, "deviceconnect/" + "infogw/ModifyUserRole");
         }
 
         public override BaseResult<NullResult> UnregisterInstrument(UnregisterInstrumentRequestSM data)
         {
-            return SendPostRequestH<NullResult>((object)data, "deviceconnect/" + "infogw/UnregisterInstrument");
+            return SendPostRequestH<NullResult>(data, "deviceconnect/" + "infogw/UnregisterInstrument");
         }
         public override BaseResult<UnlinkUserResult> UnLinkUser(UnlinkUserRequestSM data)
         {
-            return SendPostRequestH<UnlinkUserResult>((object)data, "deviceconnect/" + "infogw/UnlinkUser");
+            return SendPostRequestH<UnlinkUserResult>(data, "deviceconnect/" + "infogw/UnlinkUser");
         }
 
         /// <summary>
@@ -88,7 +87,7 @@ namespace Brimerel.AgentApiClient
         /// </summary>
         public BaseResult<ModifyUserRoleResult> ModifyUserRole(ModifyUserRoleSM data)
         {
-            return SendPostRequestH<ModifyUserRoleResult>((object)data, "deviceconnect/" + "infogw/RemoteModifyUserRole");
+            return SendPostRequestH<ModifyUserRoleResult>(data, "deviceconnect/" + "infogw/RemoteModifyUserRole");
         }
     }
 }
