@@ -67,9 +67,9 @@ namespace Brimerel.AgentApiClient
             return SendPostRequestH<UpdateInstNameWithDeviceIdSM>(instInfo, "deviceconnect/" + "infogw/RenameDevice");
         }
 
-        public BaseResult<AgentModifyUserRoleResponse> AgentModifyUserRole(AgentModifyUserRoleRequest instInfo)
+        public BaseResult<AgentModifyUserRoleResponse> AgentModifyUserRole(AgentModifyUserRoleRequest data)
         {
-            return SendPostRequestH<AgentModifyUserRoleResponse>(instInfo, "deviceconnect/" + "infogw/ModifyUserRole");
+            return SendPostRequestH<AgentModifyUserRoleResponse>(data, "deviceconnect/" + "infogw/ModifyUserRole");
         }
 
         public override BaseResult<NullResult> UnregisterInstrument(UnregisterInstrumentRequestSM data)
