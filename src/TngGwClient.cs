@@ -56,18 +56,12 @@ namespace Brimerel.AgentApiClient
             // A token is still null here when none was passed in and LoadToken rejected the stored
             // one.
             if (token == null)
-            {
-                var ret1 = new BaseResult<T2> { Error = "Token is null. Action:" + actionPath };
-                return ret1;
-            }
+                return new BaseResult<T2> { Error = "Token is null. Action:" + actionPath };
 
             // A null availability delegate means the network is treated as available; only an
             // explicit false stops the call.
             if (_isNetworkAvailable?.Invoke() == false)
-            {
-                var ret1 = new BaseResult<T2> { Error = "Network not available. Action:" + actionPath };
-                return ret1;
-            }
+                return new BaseResult<T2> { Error = "Network not available. Action:" + actionPath };
 
             var ret = isPut
                     ? SendPutRequest<T2>(data, actionPath, HeaderFormatter.FormatIconAuthToken(token))
